@@ -1,0 +1,8 @@
+namespace Daybreak.IPC
+{
+	public interface IConnectionPayload
+	{
+        string PayloadToString();
+        IConnectionPayload StringToPayload(string s);
+	}
+}

@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Daybreak.Library.Models
+{
+    [DataContract]
+    public enum ManifestKind
+    {
+        Zip = 0,
+        Chunked = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace Daybreak.Util
+{
+    public interface ITimekeeper
+	{
+		long CurrentTick { get; }
+	}
+}
