@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -14,7 +15,7 @@ namespace LGLite
             public UploaderException(string message) : base(message) {}
         }
 
-        private static string GraphEndpoint = "https://graph.oculus.com/report_bug";
+        private static string GraphEndpoint = ConfigurationManager.AppSettings["GraphEndpoint"] ?? "https://graph.oculus.com/report_bug";
 
         public static void UploadBugReport(string filePath, 
                         string description, 

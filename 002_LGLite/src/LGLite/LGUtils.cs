@@ -102,7 +102,7 @@ namespace LGLite
         public static List<FileInfo> GetFilesNewerThanOrTheLastNLogs(string directory, string filePattern, DateTime newerThan, int lastNLogsToShow = 3)
         {
             // Get all files newer than archiveLogsStartingThisDate
-            List<FileInfo> filteredFiles = SharedUtilities.GetFiles(directory, filePattern, newerThan);
+            List<FileInfo> filteredFiles = SharedUtilities.GetFilesNewerThan(directory, filePattern, newerThan);
 
             // Get at least the last N logs regardless of archiveLogsHoursFromCurrentTime date
             List<FileInfo> lastNFiles = GetTheLastNLogs(directory, filePattern, lastNLogsToShow);

@@ -1,5 +1,4 @@
 using Daybreak.IPC;
-using Daybreak.SELDEREXLibraryService.Libraries;
 using System.Collections.Generic;
 using static Daybreak.IPC.SendPayload;
 
