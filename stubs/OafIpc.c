@@ -9,6 +9,7 @@
  */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdbool.h>
 #include <stdint.h>
@@ -36,6 +37,29 @@ static void close_socket(void)
         close(sock);
     sock = -1;
     connected = false;
+}
+
+/* Moves what has arrived into the received buffer, without blocking. Called with the lock held. */
+static void receive_available(void)
+{
+    while (connected) {
+        char chunk[4096];
+        ssize_t count = recv(sock, chunk, sizeof chunk, MSG_DONTWAIT);
+        if (count > 0) {
+            received = realloc(received, received_length + count);
+            memcpy(received + received_length, chunk, count);
+            received_length += count;
+        } else if (count == 0) {
+            close_socket();
+            close_pending = true;
+        } else if (errno != EINTR) {
+            if (errno != EAGAIN && errno != EWOULDBLOCK) {
+                close_socket();
+                error_pending = true;
+            }
+            break;
+        }
+    }
 }
 
 bool OafIpc_Connect(void)
@@ -97,9 +121,16 @@ void OafIpc_Send(const char *message)
     memcpy(line, message, length);
     line[length++] = '\n';
     for (size_t sent = 0; connected && sent < length;) {
-        ssize_t count = send(sock, line + sent, length - sent, MSG_NOSIGNAL);
+        ssize_t count = send(sock, line + sent, length - sent, MSG_NOSIGNAL | MSG_DONTWAIT);
         if (count >= 0) {
             sent += count;
+        } else if (errno == EAGAIN || errno == EWOULDBLOCK) {
+            /* The service may wait for its replies to be read before it reads on, so replies
+               are taken in while the send waits for room. */
+            receive_available();
+            struct pollfd room = { .fd = sock, .events = POLLOUT };
+            if (connected)
+                poll(&room, 1, 10);
         } else if (errno != EINTR) {
             close_socket();
             error_pending = true;
@@ -146,24 +177,7 @@ int OafIpc_GetReply(uint16_t **message, int32_t *code)
     *code = 0;
 
     pthread_mutex_lock(&lock);
-    while (connected) {
-        char chunk[4096];
-        ssize_t count = recv(sock, chunk, sizeof chunk, MSG_DONTWAIT);
-        if (count > 0) {
-            received = realloc(received, received_length + count);
-            memcpy(received + received_length, chunk, count);
-            received_length += count;
-        } else if (count == 0) {
-            close_socket();
-            close_pending = true;
-        } else if (errno != EINTR) {
-            if (errno != EAGAIN && errno != EWOULDBLOCK) {
-                close_socket();
-                error_pending = true;
-            }
-            break;
-        }
-    }
+    receive_available();
 
     int result = REPLY_EMPTY;
     char *end = received_length > 0 ? memchr(received, '\n', received_length) : NULL;

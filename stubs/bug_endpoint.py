@@ -3,9 +3,10 @@
 127.0.0.1, takes the multipart form that BugUploader sends, and stores each report in a folder
 of its own under the store folder: the uploaded file under its name, and the other fields in
 fields.json. It answers JSON with the report's number, or status 400 with a JSON error when a part
-is missing, and prints one line per report.
+is missing, or status 401 when --token is given and the report carries another access token, and
+prints one line per report.
 
-    python3 stubs/bug_endpoint.py --port 18790 --store /tmp/bug-reports
+    python3 stubs/bug_endpoint.py --port 18790 --store /tmp/bug-reports [--token TOKEN]
 """
 import argparse
 import email.parser
@@ -30,6 +31,9 @@ class Handler(BaseHTTPRequestHandler):
         missing = [name for name in PARTS if name not in parts]
         if missing:
             return self.answer(400, {"error": "missing parts: " + ", ".join(missing)})
+        token = self.server.token
+        if token is not None and parts["access_token"].get_payload(decode=True).decode() != token:
+            return self.answer(401, {"error": "invalid access token"})
 
         with self.server.lock:
             self.server.reports += 1
@@ -63,12 +67,13 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.split("\n\n")[0])
     parser.add_argument("--port", type=int, required=True)
     parser.add_argument("--store", required=True)
+    parser.add_argument("--token")
     options = parser.parse_args()
 
     os.makedirs(options.store, exist_ok=True)
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     server.daemon_threads = True
-    server.store, server.reports, server.lock = options.store, 0, threading.Lock()
+    server.store, server.reports, server.lock, server.token = options.store, 0, threading.Lock(), options.token
     print(f"listening on http://127.0.0.1:{options.port}/", flush=True)
     try:
         server.serve_forever()

@@ -5,10 +5,11 @@ that stubs/OafIpc.c connects to and answers each request line with one reply lin
 request's sequenceId, in the shape Daybreak's IPC/OafConnector.cs reads. It prints one line per
 request it receives.
 
-    python3 stubs/oaf_service.py [--token TOKEN] [--description TEXT] [--socket PATH]
+    python3 stubs/oaf_service.py [--token TOKEN] [--description TEXT] [--socket PATH] [--messageType TYPE]
 
 Without --token the token request is answered with an error notification (not signed in), and
-without --description the description request likewise (request failed).
+without --description the description request likewise (request failed). --messageType sets the
+messageType of every reply (RESPONSE by default).
 """
 import argparse
 import json
@@ -22,8 +23,8 @@ OAF_UNREGISTERED_REQUEST = 1971003
 OAF_REQUEST_FAILED = 1971012
 
 
-def reply(request, payload_type, payload):
-    return {"messageType": "RESPONSE", "payloadType": payload_type, "timestamp": str(int(time.time() * 1000)),
+def reply(request, payload_type, payload, message_type):
+    return {"messageType": message_type, "payloadType": payload_type, "timestamp": str(int(time.time() * 1000)),
             "sequenceId": request.get("sequenceId", ""), "payload": payload}
 
 
@@ -38,9 +39,9 @@ def answer(request, options):
     else:
         value, code, title = None, OAF_UNREGISTERED_REQUEST, f"Unregistered request {name}"
     if value is not None:
-        return reply(request, "PLAIN_STRING", {"value": value})
+        return reply(request, "PLAIN_STRING", {"value": value}, options.messageType)
     return reply(request, "NOTIFICATION", {"notificationType": "ERROR", "errorCode": str(code), "title": title,
-                                           "description": title, "stackTrace": ""})
+                                           "description": title, "stackTrace": ""}, options.messageType)
 
 
 class Handler(socketserver.StreamRequestHandler):
@@ -56,6 +57,7 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.split("\n\n")[0])
     parser.add_argument("--token")
     parser.add_argument("--description")
+    parser.add_argument("--messageType", default="RESPONSE")
     parser.add_argument("--socket", default=os.environ.get("OAFIPC_SOCKET") or "/tmp/oafipc.sock")
     options = parser.parse_args()
 

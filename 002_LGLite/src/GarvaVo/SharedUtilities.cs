@@ -54,8 +54,7 @@ namespace GarvaVo
 
             try
             {
-                Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine;
-                HKLM = HKLM.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus");              //  x64 Windows
+                using Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus");              //  x64 Windows
                 if (HKLM != null)
                 {
                     Oculus_Parent_Folder_Path = HKLM.GetValue("Base").ToString();
@@ -169,8 +168,7 @@ namespace GarvaVo
             string coreChannel = "[ERR] RegKey 'HKLM\\Software\\Wow6432Node\\Oculus VR, LLC\\Oculus\\Config\\CoreChannel' is not available";
             try
             {
-                Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine;
-                HKLM = HKLM.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus\Config");              //  x64 Windows
+                using Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus\Config");              //  x64 Windows
                 if (HKLM != null)
                 {
                     coreChannel = HKLM.GetValue("CoreChannel").ToString();
@@ -189,8 +187,7 @@ namespace GarvaVo
             string sandbox = "prod (no regkey)";
             try
             {
-                Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine;
-                HKLM = HKLM.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus\Config");              //  x64 Windows
+                using Microsoft.Win32.RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Oculus VR, LLC\Oculus\Config");              //  x64 Windows
                 if (HKLM != null)
                 {
                     Object objSandbox = HKLM.GetValue("Sandbox");
@@ -210,7 +207,7 @@ namespace GarvaVo
 
         protected static bool StartAndWaitOnProcess(string filename, string arguments, string workingDirectory = @"", int iDefaultTimeoutInMS = -1)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = filename;
 
             if (workingDirectory != String.Empty && Directory.Exists(workingDirectory))
@@ -239,7 +236,7 @@ namespace GarvaVo
 
         public static int StartAndWaitOnProcess(string filename, string arguments)
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo =
                 {
@@ -317,8 +314,8 @@ namespace GarvaVo
             try
             {
                 // Read Parent Folder Key Structure
-                Microsoft.Win32.RegistryKey HKX = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, registryView);
-                HKX = HKX.OpenSubKey(strPath);
+                using Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, registryView);
+                using Microsoft.Win32.RegistryKey HKX = baseKey.OpenSubKey(strPath);
 
                 // Key Exists
                 // Read Key Under Parents

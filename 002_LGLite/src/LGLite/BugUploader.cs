@@ -53,7 +53,7 @@ namespace LGLite
                 {
                     foreach (KeyValuePair<string, string> pair in additionalHeaders)
                     {
-                        formData.Add(new StringContent(pair.Key), pair.Value);
+                        formData.Add(new StringContent(pair.Value), pair.Key);
                     }
                 }
 
@@ -70,6 +70,10 @@ namespace LGLite
                 Task<string> respContent = response.Result.Content.ReadAsStringAsync();
                 respContent.Wait();
                 Lumberjack.Log(Lumberjack.Severity.Debug, "HTTP RESPONSE: " + response.Result.StatusCode.ToString() + ", " + respContent.Result);
+                if (!response.Result.IsSuccessStatusCode)
+                {
+                    throw new UploaderException("Upload rejected: " + response.Result.StatusCode.ToString() + ", " + respContent.Result);
+                }
             }
         }
     }

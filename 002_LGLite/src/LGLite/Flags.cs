@@ -52,7 +52,13 @@ namespace LGLite {
 
             if (flags.HoursToRetainOld != null)
             {
-                flags.HoursToRetain = Convert.ToInt32(flags.HoursToRetainOld);
+                // A positional hours value that is not a number is a usage error, like a bad flag.
+                int hoursToRetainOld;
+                if (!int.TryParse(flags.HoursToRetainOld, out hoursToRetainOld))
+                {
+                    return null;
+                }
+                flags.HoursToRetain = hoursToRetainOld;
             }
 
             if (flags.HoursToRetain > MAX_HOURS_TO_RETAIN)

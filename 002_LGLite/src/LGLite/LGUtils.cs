@@ -66,8 +66,8 @@ namespace LGLite
                 string registrySoftwareKey = @"Software\Oculus";
                 string registrySubKey = "LogGathererFileNamePrefix";
 
-                Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
-                regKey = regKey.OpenSubKey(registrySoftwareKey);
+                using Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
+                using Microsoft.Win32.RegistryKey regKey = baseKey.OpenSubKey(registrySoftwareKey);
                 if(regKey != null)
                     prefixString = regKey.GetValue(registrySubKey).ToString();
             }
@@ -140,7 +140,7 @@ namespace LGLite
             {
                 if (File.Exists(logDigesterPath))
                 {
-                    if (SharedUtilities.StartAndWaitOnProcess(logDigesterPath, GetCurrentRunTempDir()) == 0)
+                    if (SharedUtilities.StartAndWaitOnProcess(logDigesterPath, "\"" + GetCurrentRunTempDir() + "\"") == 0)
                     {
                         return Path.Combine(GetCurrentRunTempDir(), "LogDigester.log");
                     }
@@ -188,9 +188,15 @@ namespace LGLite
             string name = Path.Combine(GetCurrentRunTempDir(), "OculusUsbSummary_" + SharedUtilities.GetCurrentDateTimeString() + ".log");
             OculusTestLogger testLogger = new OculusTestLogger(name, false);
             OculusUSBHelper usbHelper = new OculusUSBHelper();
-            usbHelper.EnumerateUSBDevices();
-            usbHelper.SaveToFile(testLogger);
-            testLogger.CloseFile();
+            try
+            {
+                usbHelper.EnumerateUSBDevices();
+                usbHelper.SaveToFile(testLogger);
+            }
+            finally
+            {
+                testLogger.CloseFile();
+            }
             return name;
         }
 
@@ -302,10 +308,10 @@ namespace LGLite
                 {
                     List<string> systemDriverInfo = new List<string>();
                     systemDriverInfo.Add(queryObj.Properties["Name"].Value.ToString());
-                    systemDriverInfo.Add(queryObj.Properties["Description"].Value.ToString());
-                    systemDriverInfo.Add(queryObj.Properties["PathName"].Value.ToString());
+                    systemDriverInfo.Add(Convert.ToString(queryObj.Properties["Description"].Value));
+                    systemDriverInfo.Add(Convert.ToString(queryObj.Properties["PathName"].Value));
                     systemDriverInfo.Add(queryObj.Properties["State"].Value.ToString());
-                    systemDriverInfo.Add(queryObj.Properties["Status"].Value.ToString());
+                    systemDriverInfo.Add(Convert.ToString(queryObj.Properties["Status"].Value));
                     systemDriversList.Add(systemDriverInfo);
                 }
             }
@@ -326,7 +332,7 @@ namespace LGLite
                     servicesInfo.Add(queryObj.Properties["DisplayName"].Value.ToString());
                     servicesInfo.Add(queryObj.Properties["Name"].Value.ToString());
                     servicesInfo.Add(queryObj.Properties["State"].Value.ToString());
-                    servicesInfo.Add(queryObj.Properties["PathName"].Value.ToString());
+                    servicesInfo.Add(Convert.ToString(queryObj.Properties["PathName"].Value));
                     servicesList.Add(servicesInfo);
                 }
             }
@@ -372,11 +378,11 @@ namespace LGLite
                 {
                     // name
                     List<string> pnpDriverInfo = new List<string>();
-                    pnpDriverInfo.Add(queryObj.Properties["Name"].Value.ToString());
+                    pnpDriverInfo.Add(Convert.ToString(queryObj.Properties["Name"].Value));
                     pnpDriverInfo.Add(queryObj.Properties["PNPDeviceID"].Value.ToString());
 
-                    // status
-                    string statusStr = queryObj.Properties["Status"].Value.ToString();
+                    // status; a null one is read as empty, so it becomes UNKNOWN
+                    string statusStr = Convert.ToString(queryObj.Properties["Status"].Value);
                     if (statusStr == string.Empty)
                     {
                         statusStr = "UNKNOWN";

@@ -2,7 +2,7 @@
   * Gathers diagnostics by running a set of collectors chosen from the flags, waits for them in
   * completion order, and turns their results into one zip. Run is the only entry point: it creates
   * the temp directories, gathers, writes the zip, then removes the temp directories. Collector
-  * file lists feed a static archive and a static source-to-destination map, which together drop
+  * file lists feed this gather's archive and its source-to-destination map, which together drop
   * duplicate source paths. Collector errors are formatted into a summary log that is archived next
   * to the collected files. Progress is raised after each collector finishes.
   */
@@ -22,15 +22,15 @@ namespace LGLite
     public class LogGatherer
     {
         /// <summary>
-        /// Static, so every LogGatherer in the process shares it; it remembers each source path
-        /// already queued, and the first destination given for a path wins.
+        /// Per gather; it remembers each source path already queued, and the first destination
+        /// given for a path wins.
         /// </summary>
-        private static Dictionary<string, string> LogsToZipObjectsMap_ = new Dictionary<string, string>();
+        private Dictionary<string, string> LogsToZipObjectsMap_ = new Dictionary<string, string>();
         /// <summary>
-        /// Static archive that accumulates entries across instances; SerializeLogsToZip writes it
-        /// out, and a timestamp setting made there persists for later runs in the same process.
+        /// Per gather, so a later gather holds only its own entries; SerializeLogsToZip writes it
+        /// out.
         /// </summary>
-        private static ZipArchive ZipArchive_ = new ZipArchive();
+        private ZipArchive ZipArchive_ = new ZipArchive();
         private Flags flags_;
 
         public LogGatherer(Flags flags)
@@ -49,11 +49,18 @@ namespace LGLite
             // The temp directories must exist before gathering, because the summary log is written
             // into the current run's temp dir.
             LGUtils.CreateTempDirectories();
-            GatherLogs();
-            string filePath = SerializeLogsToZip();
-            // Removal waits until the zip is written, so any archived file living in the temp dir
-            // is still on disk at serialization.
-            LGUtils.RemoveTempDirectories();
+            string filePath;
+            try
+            {
+                GatherLogs();
+                filePath = SerializeLogsToZip();
+            }
+            finally
+            {
+                // Removal waits until the zip is written, or the run has failed, so any archived
+                // file living in the temp dir is still on disk at serialization.
+                LGUtils.RemoveTempDirectories();
+            }
             return filePath;
         }
 
@@ -241,7 +248,7 @@ namespace LGLite
             {
                 fileName = flags_.OutputFileName;
                 // An explicit name is meant to be used as given, so only this branch turns off
-                // timestamp appending on the shared archive.
+                // timestamp appending.
                 ZipArchive_.SetAppendTimestampToFilename(false);
             }
 

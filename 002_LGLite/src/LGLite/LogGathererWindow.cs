@@ -237,8 +237,8 @@ namespace LGLite
             _contentView.Children.Add(unityUnrealSelectPanel);
             _contentView.Children.Add(unrealDocumentsTextBlock);
 
-            // Starts disabled and shows a prompt instead of a reason; if the user never clicks
-            // into it, Reason returns this prompt or the one EnableDirectSubmission sets.
+            // Starts disabled and shows a prompt instead of a reason; if the user never moves into
+            // it, Reason returns this prompt or the one EnableDirectSubmission sets.
             _reasonTextBox = new TextBox
             {
                 Margin = new Thickness(0, 12, 0, 0),
@@ -251,9 +251,10 @@ namespace LGLite
                 Text = "Automatic logs submission requires Oculus software to be running",
                 Style = Assets.TextBoxStyle()
             };
-            // A preview event, so it runs before the TextBox handles the click; a disabled control
-            // gets no mouse input, so clearing can only happen once submission is checked.
-            _reasonTextBox.PreviewMouseLeftButtonDown += (sender, args) =>
+            // Runs when the box gets keyboard focus, by a click or by the keyboard, before anything
+            // is typed; a disabled control gets no focus, so clearing can only happen once
+            // submission is checked.
+            _reasonTextBox.GotKeyboardFocus += (sender, args) =>
             {
                 if (!_reasonCleared)
                 {

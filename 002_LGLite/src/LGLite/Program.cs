@@ -217,21 +217,21 @@ namespace LGLite
                             // the default category is used regardless of flags.
                             await Task.Run(() => BugUploader.UploadBugReport(filePath, reason, AuthToken, SkylineUserBugsCategory, null));
                             window.MainPanel.SetStatusText("Successfully uploaded bug report");
+
+                            // The delete runs only after a successful upload, so a failed one
+                            // keeps the zip; its error replaces the earlier status text.
+                            try
+                            {
+                                File.Delete(filePath);
+                            }
+                            catch (Exception e)
+                            {
+                                window.MainPanel.SetStatusText("Error deleting generated zip file after successful upload: " + e);
+                            }
                         }
                         catch (Exception e)
                         {
                             window.MainPanel.SetStatusText("Error uploading bug report: " + e);
-                        }
-
-                        // The delete runs whether the upload succeeded or failed, and its error
-                        // replaces the earlier status text.
-                        try
-                        {
-                            File.Delete(filePath);
-                        }
-                        catch (Exception e)
-                        {
-                            window.MainPanel.SetStatusText("Error deleting generated zip file after successful upload: " + e);
                         }
                     }
                     else

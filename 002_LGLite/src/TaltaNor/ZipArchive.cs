@@ -78,7 +78,8 @@ namespace TaltaNor
             }
             catch (Exception)
             {
-                // Exception Occurred
+                // Exception Occurred - File Was Not Queued
+                return false;
             }
 
             return true;

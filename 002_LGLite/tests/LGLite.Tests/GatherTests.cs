@@ -37,9 +37,7 @@ namespace LGLite.Tests
             var zip = Gather("--hoursToRetain", "24");
 
             Assert.Equal(Fixture.Desktop, Path.GetDirectoryName(zip));
-            // The archive is static: once a run with --outputFileName has turned the timestamp
-            // off, it stays off in this process (see ZipNameIsGeneratedUnlessAnOutputNameIsGiven).
-            Assert.Matches($"^Oculus_Logs_{Environment.MachineName}(_\\d{{8}}_\\d{{6}})?\\.zip$", Path.GetFileName(zip));
+            Assert.Matches($"^Oculus_Logs_{Environment.MachineName}_\\d{{8}}_\\d{{6}}\\.zip$", Path.GetFileName(zip));
             var entries = Fixture.Entries(zip);
             Assert.Contains("Diagnostics/OculusServiceLogs/Service_job.txt", entries);
             Assert.Contains("Diagnostics/OculusServerLogs/ServerLog_job_new.txt", entries);
@@ -48,6 +46,19 @@ namespace LGLite.Tests
             Assert.Contains("Diagnostics/OculusCrashDumps/crash_job.dmp", entries);
             Assert.Contains("TaltaNorVersion.log", entries);
             Assert.Contains("[Service_job.txt] IMU samples stopped", Fixture.ReadEntry(zip, "AutoAnalysis_"));
+        }
+
+        [Fact]
+        public void ASecondGatherInTheSameProcessHoldsOnlyItsOwnFiles()
+        {
+            Fixture.Reset();
+            Fixture.WriteFile("Oculus/Service_first.txt", "", 1);
+            Assert.Contains("Diagnostics/OculusServiceLogs/Service_first.txt", Fixture.Entries(Gather()));
+
+            var entries = Fixture.Entries(Gather("--excludeOculusLogs"));
+
+            Assert.DoesNotContain("Diagnostics/OculusServiceLogs/Service_first.txt", entries);
+            Assert.Single(entries, e => e.StartsWith("AutoAnalysis_"));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Daybreak.Core;
 using Daybreak.IPC;
@@ -62,6 +64,46 @@ namespace LGLite.Tests
                     conn.Destroy();
                 }
             }
+
+            // A notification whose message type is not valid is left undecoded, yet still an error.
+            using (Fixture.StartService("--messageType", "NOTICE"))
+            {
+                var token = new Reply();
+                var conn = new LogGathererIPCConnector();
+                try
+                {
+                    conn.RequestToken(token.Callback);
+
+                    Assert.True(token.Arrives());
+                    Assert.NotNull(token.Error);
+                    Assert.Equal(RecvPayloadTypes.NOTIFICATION, token.Received.payloadType);
+                }
+                finally
+                {
+                    conn.Destroy();
+                }
+            }
+        }
+
+        [Fact]
+        public void RequestsFromManyThreadsEachGetTheirOwnReply()
+        {
+            using (Fixture.StartService("--token", "token-1234"))
+            {
+                var replies = Enumerable.Range(0, 1000).Select(i => new Reply()).ToArray();
+                var conn = new LogGathererIPCConnector();
+                try
+                {
+                    Parallel.ForEach(replies, reply => conn.RequestToken(reply.Callback));
+
+                    Assert.True(SpinWait.SpinUntil(() => replies.All(reply => reply.Arrives(0)), 10000));
+                    Assert.Equal(replies.Length, replies.Select(reply => reply.Sent.sequenceId).Distinct().Count());
+                }
+                finally
+                {
+                    conn.Destroy();
+                }
+            }
         }
 
         [Fact]
@@ -108,6 +150,18 @@ namespace LGLite.Tests
                     Assert.True(token.Arrives());
                     Assert.Equal("late-token", token.Value);
                 }
+
+                // The service went away: a request waits again, and a later Connect brings up a
+                // new link that sends it.
+                Assert.True(SpinWait.SpinUntil(() => !conn.IsConnected(), 5000));
+                var again = new Reply();
+                conn.RequestToken(again.Callback);
+                using (Fixture.StartService("--token", "token-again"))
+                {
+                    Assert.True(conn.Connect());
+                    Assert.True(again.Arrives());
+                    Assert.Equal("token-again", again.Value);
+                }
             }
             finally
             {
@@ -124,14 +178,19 @@ namespace LGLite.Tests
             using (var service = Fixture.StartService())
             {
                 var ack = new Reply();
+                var blank = new Reply();
                 var conn = new LogGathererIPCConnector();
                 try
                 {
                     conn.RequestLogEvent(Lumberjack.Severity.Warning, "gather", "disk almost full", false, "", ack.Callback);
+                    // Request data left null goes out as null.
+                    conn.SendPayloadToOaf(new SendPayload { requestName = OafConnector.RequestPostMarauderEvent, requestData = null, OnRecvResponse = blank.Callback });
 
                     Assert.True(ack.Arrives());
                     Assert.Null(ack.Error);
                     Assert.Equal("", ack.Value);
+                    Assert.True(blank.Arrives());
+                    Assert.Null(blank.Error);
                 }
                 finally
                 {
@@ -143,6 +202,7 @@ namespace LGLite.Tests
                 Assert.Contains("\"log_channel\": \"LogGatherer\"", printed);
                 Assert.Contains("\"log_level\": \"Warning\"", printed);
                 Assert.Contains("\"description\": \"disk almost full\"", printed);
+                Assert.Contains("request /post/marauder sequenceId 1: null", printed);
             }
         }
     }

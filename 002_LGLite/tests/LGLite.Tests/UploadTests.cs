@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using LGLite.IPC;
@@ -9,10 +11,10 @@ namespace LGLite.Tests
 {
     public class UploadTests
     {
-        private static Stub StartEndpoint(string store)
+        private static Stub StartEndpoint(string store, params string[] arguments)
         {
             var port = new Uri(ConfigurationManager.AppSettings["GraphEndpoint"]).Port.ToString();
-            return Fixture.StartStub("bug_endpoint.py", "--port", port, "--store", store);
+            return Fixture.StartStub("bug_endpoint.py", new[] { "--port", port, "--store", store }.Concat(arguments).ToArray());
         }
 
         [Fact]
@@ -51,6 +53,23 @@ namespace LGLite.Tests
                 {
                     conn.Destroy();
                 }
+            }
+        }
+
+        [Fact]
+        public void ExtraFieldsGoUnderTheirNamesAndARejectedUploadThrows()
+        {
+            var zip = Path.Combine(Fixture.Root, "extra.zip");
+            File.WriteAllText(zip, "zip");
+            var store = Path.Combine(Fixture.Root, "reports-" + Guid.NewGuid());
+            using (StartEndpoint(store, "--token", "token-good"))
+            {
+                BugUploader.UploadBugReport(zip, "d", "token-good", "42", new Dictionary<string, string> { { "build", "1.16.0.0" } });
+                var fields = JObject.Parse(File.ReadAllText(Path.Combine(store, "report_1", "fields.json")));
+                Assert.Equal("1.16.0.0", (string) fields["build"]);
+
+                Assert.Throws<BugUploader.UploaderException>(() => BugUploader.UploadBugReport(zip, "d", "token-expired", "42", null));
+                Assert.Single(Directory.GetDirectories(store));
             }
         }
 

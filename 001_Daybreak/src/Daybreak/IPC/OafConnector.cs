@@ -44,9 +44,10 @@ namespace Daybreak.IPC
 
         /// <summary>
         /// Sent payloads keyed by sequence id; an entry stays until a reply with the same id is
-        /// read, and then its OnRecvResponse runs once.
+        /// read, and then its OnRecvResponse runs once. Senders add and the reader thread removes,
+        /// so it is a concurrent map.
         /// </summary>
-        private readonly Dictionary<string, SendPayload> SentPayloads = new Dictionary<string, SendPayload>();
+        private readonly ConcurrentDictionary<string, SendPayload> SentPayloads = new ConcurrentDictionary<string, SendPayload>();
 
         protected OafConnector()
         {
@@ -73,8 +74,8 @@ namespace Daybreak.IPC
         }
         public bool Connect()
         {
-            // Any existing connection object counts here, live or lost, and is kept as it is.
-            if (_connection != null)
+            // A live connection is kept as it is; a lost one is replaced by a new connection below.
+            if (_connection != null && _connection.IsConnected())
             {
                 Lumberjack.SafeLog(Lumberjack.Severity.Warning, "IPC is already connected!  Aborting connection attempt.");
                 return true;
@@ -141,11 +142,12 @@ namespace Daybreak.IPC
         public void SendPayloadImmediate(SendPayload payload)
         {
             // Numbering happens at send time, not at request time: three payloads queued before
-            // connecting get "0", "1" and "2" when flushed, in queue order.
-            payload.sequenceId = (_sequenceNum++).ToString();
+            // connecting get "0", "1" and "2" when flushed, in queue order. The increment is
+            // atomic, so senders on several threads never share an id.
+            payload.sequenceId = (Interlocked.Increment(ref _sequenceNum) - 1).ToString();
             // Recorded before the payload is handed to the connection, so the reader thread can
             // match the reply whenever it arrives.
-            SentPayloads.Add(payload.sequenceId, payload);
+            SentPayloads.TryAdd(payload.sequenceId, payload);
             _connection.SendPayload(payload);
         }
 
@@ -166,12 +168,12 @@ namespace Daybreak.IPC
             }
             Lumberjack.SafeLog(Lumberjack.Severity.Debug, "IPC connection established!");
 
-            // Runs only until this connection drops; the thread then ends and does not wait for a
+            // Runs until Destroy; while the link is down it waits for a later Connect to bring up a
             // new connection.
-            while (_connection.IsConnected())
+            while (!_terminating)
             {
-                // Don't hog the processor while waiting for data
-                if (_connection.GetPayloadCountInRecvBuffer() == 0)
+                // Don't hog the processor while waiting for data or for a connection
+                if (!IsConnected() || _connection.GetPayloadCountInRecvBuffer() == 0)
                 {
                     Thread.Sleep(100);
                     continue;
@@ -191,22 +193,21 @@ namespace Daybreak.IPC
 
                 if (ourRecv.payloadType == RecvPayloadTypes.NOTIFICATION)
                 {
-                    // The cast relies on ProcessSegment having decoded NOTIFICATION payloads into
-                    // RecvNotificationInnerData.
-                    var notification = (RecvNotificationInnerData) ourRecv.payload;
+                    // ProcessSegment decodes NOTIFICATION payloads into RecvNotificationInnerData,
+                    // except when the message type is invalid: that one still counts as an error,
+                    // with blank details.
+                    var notification = ourRecv.payload as RecvNotificationInnerData ?? new RecvNotificationInnerData();
                     Lumberjack.SafeLog(Lumberjack.Severity.Spam,
                         $"Received IPC payload of type {notification.notificationType} ({notification.errorCode}): {notification.title}, {notification.description}");
 
                     ourError = new OafError(notification);
                 }
 
-                // Payloads with an empty or unknown sequenceId skip this step; a matched entry is
-                // removed before its callback runs, so each sent payload is answered at most once.
-                if (ourRecv.sequenceId.Length > 0 && SentPayloads.ContainsKey(ourRecv.sequenceId))
+                // Payloads with a missing, empty or unknown sequenceId skip this step; a matched
+                // entry is removed before its callback runs, so each sent payload is answered at
+                // most once.
+                if (!string.IsNullOrEmpty(ourRecv.sequenceId) && SentPayloads.TryRemove(ourRecv.sequenceId, out var payloadSent))
                 {
-                    var payloadSent = SentPayloads[ourRecv.sequenceId];
-                    SentPayloads.Remove(ourRecv.sequenceId);
-
                     payloadSent.OnRecvResponse?.Invoke(payloadSent, ourRecv, ourError);
                 }
 

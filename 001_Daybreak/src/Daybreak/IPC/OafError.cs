@@ -31,7 +31,7 @@ namespace Daybreak.IPC
 
         public override string ToString()
         {
-            return "<Error: " + Title + ", " + Title + ", " + Title + ">";
+            return "<Error: " + Title + ", " + Description + ", " + StackTrace + ">";
         }
 
         public OafError(RecvNotificationInnerData innerData)

@@ -28,7 +28,8 @@ namespace Daybreak.IPC
 
                 if (fieldInfo.FieldType == typeof(Payload) || fieldInfo.FieldType.IsSubclassOf(typeof(Payload)))
                 {
-                    var s = ((Payload) fieldInfo.GetValue(payload)).PayloadToString();
+                    // A nested payload left null is written as null, like any other null field.
+                    var s = ((Payload) fieldInfo.GetValue(payload))?.PayloadToString() ?? "null";
                     writer.WritePropertyName(fieldInfo.Name);
                     writer.WriteRawValue(s);
                 }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -91,6 +92,14 @@ namespace Daybreak.Net
         {
             try
             {
+                // The signer's chain alone does not show that the file is unchanged since signing;
+                // WinVerifyTrust checks the file against its signature.
+                if (!VerifyFileSignature(path, disableRevocationCheck))
+                {
+                    Log(Severity.Error, $"File '{path}' does not match its signature.");
+                    return false;
+                }
+
                 var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
 
                 var chain = new X509Chain();
@@ -122,6 +131,77 @@ namespace Daybreak.Net
                 return false;
             }
         }
+
+        private static bool VerifyFileSignature(string path, bool disableRevocationCheck)
+        {
+            var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(new WINTRUST_FILE_INFO
+            {
+                cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)),
+                pcwszFilePath = path
+            }, fileInfo, false);
+            try
+            {
+                var data = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
+                    dwUIChoice = WTD_UI_NONE,
+                    fdwRevocationChecks = disableRevocationCheck ? WTD_REVOKE_NONE : WTD_REVOKE_WHOLECHAIN,
+                    dwUnionChoice = WTD_CHOICE_FILE,
+                    pFile = fileInfo,
+                    dwStateAction = WTD_STATEACTION_VERIFY
+                };
+                var result = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+
+                // Releases the state that the verify step kept.
+                data.dwStateAction = WTD_STATEACTION_CLOSE;
+                WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+                return result == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfo, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(fileInfo);
+            }
+        }
+
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_REVOKE_NONE = 0;
+        private const uint WTD_REVOKE_WHOLECHAIN = 1;
+        private const uint WTD_CHOICE_FILE = 1;
+        private const uint WTD_STATEACTION_VERIFY = 1;
+        private const uint WTD_STATEACTION_CLOSE = 2;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
 
         private static readonly string[][] TrustedSslCertificateChains = new string[][]{
             new string[] {

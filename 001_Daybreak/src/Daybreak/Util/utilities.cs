@@ -117,7 +117,7 @@ namespace Daybreak.Util {
         }
 
         public static string ToUnixTime(this DateTime dt) {
-            var zeroTime = new DateTime(1970, 1, 1, 0, 0, 0);
+            var zeroTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return dt.MinusInSeconds(zeroTime);
         }
 

@@ -27,8 +27,9 @@ namespace Daybreak.Win32
             try
             {
                 var query = new ObjectQuery("SELECT * FROM Win32_VideoController WHERE CurrentBitsPerPixel IS NOT NULL");
-                var searcher = new ManagementObjectSearcher(query);
-                videoControllerList = searcher.Get().Cast<ManagementBaseObject>().Select((obj) => obj.Properties["Description"].Value).OfType<String>().ToList();
+                using var searcher = new ManagementObjectSearcher(query);
+                using var results = searcher.Get();
+                videoControllerList = results.Cast<ManagementBaseObject>().Select((obj) => obj.Properties["Description"].Value).OfType<String>().ToList();
             }
             catch (Exception e)
             {
@@ -42,8 +43,9 @@ namespace Daybreak.Win32
             List<String> antiVirusList = new List<String>();
             try
             {
-                ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"\root\SecurityCenter2", "SELECT * FROM AntivirusProduct");
-                foreach (ManagementObject data in wmiData.Get())
+                using ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"\root\SecurityCenter2", "SELECT * FROM AntivirusProduct");
+                using ManagementObjectCollection results = wmiData.Get();
+                foreach (ManagementObject data in results)
                 {
                     Int32 productState = int.Parse(data["productState"].ToString());
 

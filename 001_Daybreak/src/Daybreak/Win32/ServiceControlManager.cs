@@ -116,6 +116,7 @@ namespace Daybreak.Win32
                     Lumberjack.Log(Lumberjack.Severity.Error, $"Failed to set service description.  [{Marshal.GetLastWin32Error()}]");
                 }
 
+                Marshal.DestroyStructure(serviceDescription, typeof(SERVICE_DESCRIPTION));
                 Marshal.FreeHGlobal(serviceDescription);
             }
 

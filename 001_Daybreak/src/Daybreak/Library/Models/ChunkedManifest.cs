@@ -97,7 +97,8 @@ namespace Daybreak.Library.Models
             {
                 return _fileHashes ?? (_fileHashes = Files.Union(Dlcs.Values.SelectMany(dlc => dlc.Files))
                                                           .Union(AssetFiles.Values.SelectMany(asset => asset.Files))
-                                                          .ToDictionary((kvp) => kvp.Key, (kvp) => kvp.Value.Sha256));
+                                                          .GroupBy((kvp) => kvp.Key)
+                                                          .ToDictionary((group) => group.Key, (group) => group.First().Value.Sha256));
             }
         }
 

@@ -69,7 +69,7 @@ namespace Daybreak.Library.Models
                 {
                     foreach (var ext in MiniManifestWhitelistedExtensions)
                     {
-                        if (!prop.Name.EndsWith(ext))
+                        if (!prop.Name.ToLower().EndsWith(ext))
                         {
                             toRemove.Add(prop);
                         }

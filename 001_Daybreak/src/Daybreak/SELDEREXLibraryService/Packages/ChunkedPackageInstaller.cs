@@ -671,108 +671,120 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                 }
             }
 
-            while (segments.Count > 0)
+            // Open output streams are disposed on every way out: success, an early return, or
+            // an exception such as the cancellation of Take.
+            try
             {
-                string segment = this._segmentQueue.Take(cancelToken);
-                string base2 = Path.GetFileName(segment).ToLower();
-                ChunkedSegment myChunkInfo = this.FindByStrongHash(base2);
-                if (myChunkInfo == null)
+                while (segments.Count > 0)
                 {
-                    Log(Severity.Error, "We received segment '" + base2 + "' which we know nothing about");
-                }
-                else
-                {
-                    Chunk chunk = new Chunk(segment, myChunkInfo.UncompressedSize, base2);
-                    segments.Remove(base2);
-
-                    try
+                    string segment = this._segmentQueue.Take(cancelToken);
+                    string base2 = Path.GetFileName(segment).ToLower();
+                    ChunkedSegment myChunkInfo = this.FindByStrongHash(base2);
+                    if (myChunkInfo == null)
                     {
-                        chunk.Uncompress(ref buffer);
+                        Log(Severity.Error, "We received segment '" + base2 + "' which we know nothing about");
                     }
-                    catch (Exception e)
+                    else
                     {
-                        Log(Severity.Error, $"Error deflating '{segment}'.{Environment.NewLine}{e}");
-                        if (!this.AttemptSegmentRetry(base2))
-                        {
-                            return Error.ErrorDeflatingSegment;
-                        }
+                        Chunk chunk = new Chunk(segment, myChunkInfo.UncompressedSize, base2);
+                        segments.Remove(base2);
 
-                        continue;
-                    }
-
-                    if (deleteSegmentFiles)
-                    {
                         try
                         {
-                            DeleteFile(null, segment);
+                            chunk.Uncompress(ref buffer);
                         }
                         catch (Exception e)
                         {
-                            Log(Severity.Error, $"Unable to delete segment file '{segment}'.\n{e}");
-                        }
-                    }
+                            Log(Severity.Error, $"Error deflating '{segment}'.{Environment.NewLine}{e}");
+                            if (!this.AttemptSegmentRetry(base2))
+                            {
+                                return Error.ErrorDeflatingSegment;
+                            }
 
-                    try
-                    {
-                        chunk.Validate();
-                    }
-                    catch (Exception e)
-                    {
-                        Log(Severity.Error, $"Error validating: '{segment}'.{Environment.NewLine}{e}");
-                        if (!this.AttemptSegmentRetry(base2))
-                        {
-                            return Error.ErrorDeflatingSegment;
+                            continue;
                         }
 
-                        continue;
-                    }
-
-                    foreach (System.Tuple<string, ulong> it3 in this.GetSegmentLocations(base2))
-                    {
-                        string file2 = it3.Item1;
-                        ulong offset = it3.Item2;
-                        string dest = Path.Combine(destDir, file2);
-                        Log(Severity.Spam, $"Writing segment '{base2}' to {dest} offset {offset}");
-                        numChunksByFile[file2]--;
-                        streamsByFile.TryGetValue(file2, out var stream);
-                        if (stream == null)
+                        if (deleteSegmentFiles)
                         {
-                            SafeFileHandle sourceHandle;
                             try
                             {
-                                sourceHandle = CreateFile(null, dest, AccessRight.GenericRead | AccessRight.GenericWrite, FileShareMode.Read, FileCreationDisposition.OpenAlways, FileAttribute.Normal);
+                                DeleteFile(null, segment);
                             }
                             catch (Exception e)
                             {
-                                Log(Severity.Error, $"Error opening file '{dest}'.\n{e}");
+                                Log(Severity.Error, $"Unable to delete segment file '{segment}'.\n{e}");
+                            }
+                        }
+
+                        try
+                        {
+                            chunk.Validate();
+                        }
+                        catch (Exception e)
+                        {
+                            Log(Severity.Error, $"Error validating: '{segment}'.{Environment.NewLine}{e}");
+                            if (!this.AttemptSegmentRetry(base2))
+                            {
+                                return Error.ErrorDeflatingSegment;
+                            }
+
+                            continue;
+                        }
+
+                        foreach (System.Tuple<string, ulong> it3 in this.GetSegmentLocations(base2))
+                        {
+                            string file2 = it3.Item1;
+                            ulong offset = it3.Item2;
+                            string dest = Path.Combine(destDir, file2);
+                            Log(Severity.Spam, $"Writing segment '{base2}' to {dest} offset {offset}");
+                            numChunksByFile[file2]--;
+                            streamsByFile.TryGetValue(file2, out var stream);
+                            if (stream == null)
+                            {
+                                SafeFileHandle sourceHandle;
+                                try
+                                {
+                                    sourceHandle = CreateFile(null, dest, AccessRight.GenericRead | AccessRight.GenericWrite, FileShareMode.Read, FileCreationDisposition.OpenAlways, FileAttribute.Normal);
+                                }
+                                catch (Exception e)
+                                {
+                                    Log(Severity.Error, $"Error opening file '{dest}'.\n{e}");
+                                    return Error.ErrorWrtingSegment;
+                                }
+                                stream = new FileStream(sourceHandle, FileAccess.Write);
+                                streamsByFile.Add(file2, stream);
+                            }
+
+                            if (!streamsByFile.TryGetValue(file2, out var targetStream))
+                            {
+                                Log(Severity.Error, "Missing file stream for file '" + dest + "'.");
                                 return Error.ErrorWrtingSegment;
                             }
-                            stream = new FileStream(sourceHandle, FileAccess.Write);
-                            streamsByFile.Add(file2, stream);
+
+                            targetStream.Seek((long)offset, SeekOrigin.Begin);
+                            targetStream.Write(chunk.DecompressedChunk, 0, (int)myChunkInfo.UncompressedSize);
+                            if (numChunksByFile[file2] == 0)
+                            {
+                                targetStream.Dispose();
+                                streamsByFile.Remove(file2);
+                            }
                         }
 
-                        if (!streamsByFile.TryGetValue(file2, out var targetStream))
+                        bytesWritten += myChunkInfo.UncompressedSize;
+                        if (segments.Count - this._segmentQueue.Count == 0 && progressCallback != null)
                         {
-                            Log(Severity.Error, "Missing file stream for file '" + dest + "'.");
-                            return Error.ErrorWrtingSegment;
+                            progressCallback(bytesWritten, TotalFileSize);
                         }
 
-                        targetStream.Seek((long)offset, SeekOrigin.Begin);
-                        targetStream.Write(chunk.DecompressedChunk, 0, (int)myChunkInfo.UncompressedSize);
-                        if (numChunksByFile[file2] == 0)
-                        {
-                            targetStream.Dispose();
-                            streamsByFile.Remove(file2);
-                        }
+                        MarkChunkDone(base2);
                     }
-
-                    bytesWritten += myChunkInfo.UncompressedSize;
-                    if (segments.Count - this._segmentQueue.Count == 0 && progressCallback != null)
-                    {
-                        progressCallback(bytesWritten, TotalFileSize);
-                    }
-
-                    MarkChunkDone(base2);
+                }
+            }
+            finally
+            {
+                foreach (FileStream openStream in streamsByFile.Values)
+                {
+                    openStream.Dispose();
                 }
             }
 
