@@ -123,7 +123,7 @@ namespace Daybreak.IPC
                 {
                     case OafIpcPlugin.ReplyType.Message:
                         var payload = _parser(message);
-                        if (payload != null && payload is TRecv) _recvQueue.Enqueue((TRecv) payload);
+                        if (payload is TRecv recvPayload) _recvQueue.Enqueue(recvPayload);
                         break;
                     case OafIpcPlugin.ReplyType.ConnectionClose:
                         Lumberjack.SafeLog(Lumberjack.Severity.Debug, $"Received IPC close code '{code}'.");

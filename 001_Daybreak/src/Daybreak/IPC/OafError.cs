@@ -37,9 +37,7 @@ namespace Daybreak.IPC
         public OafError(RecvNotificationInnerData innerData)
         {
             StackTrace = innerData.stackTrace;
-            int code = 0;
-            int.TryParse(innerData.errorCode, out code);
-            ErrorCode = code;
+            int.TryParse(innerData.errorCode, out ErrorCode);
             PopulateFromErrorCode(innerData.description);
         }
 

@@ -21,7 +21,7 @@ namespace Daybreak.IPC
         {
             var payload = (Payload) value;
             writer.WriteStartObject();
-            foreach (var fieldInfo in payload.GetType().GetFields().ToList())
+            foreach (var fieldInfo in payload.GetType().GetFields())
             {
                 // Fields marked JsonIgnore, such as callback delegates, are left out.
                 if (fieldInfo.GetCustomAttributes(typeof(JsonIgnoreAttribute), false).Length > 0) continue;
@@ -83,8 +83,7 @@ namespace Daybreak.IPC
 
         public virtual string PayloadToString()
         {
-            var serializedString = JsonConvert.SerializeObject(this, SerializerSettings);
-            return serializedString;
+            return JsonConvert.SerializeObject(this, SerializerSettings);
         }
     }
 }
