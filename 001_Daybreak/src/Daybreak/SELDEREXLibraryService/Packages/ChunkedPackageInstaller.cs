@@ -197,16 +197,16 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                 ulong segmentLength = fileInfo.SegmentSize;
                 bool quickScan = false;
                 string path = null;
-                string fileStagingLocation = Path.Combine(installDir, file);
-                string installPath = Path.Combine(stagingDir, file);
-                if (PathIsFile(null, installPath))
+                string installPath = Path.Combine(installDir, file);
+                string stagingPath = Path.Combine(stagingDir, file);
+                if (PathIsFile(null, stagingPath))
                 {
-                    path = installPath;
+                    path = stagingPath;
                     quickScan = quickScanStaging;
                 }
-                else if (PathIsFile(null, fileStagingLocation))
+                else if (PathIsFile(null, installPath))
                 {
-                    path = fileStagingLocation;
+                    path = installPath;
                     quickScan = _likelyWholeFiles.Contains(file);
                 }
                 else
@@ -289,9 +289,9 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                         bool equal = true;
                         for (int i = 0; i < fileInfo.Segments.Count; i++)
                         {
-                            ChunkedSegment it2 = fileInfo.Segments[i];
+                            ChunkedSegment segment = fileInfo.Segments[i];
                             ulong expectedOffset = (ulong)i * fileInfo.SegmentSize;
-                            if (locations[i].strongHash != it2.StrongHash || locations[i].fileOffset != expectedOffset)
+                            if (locations[i].strongHash != segment.StrongHash || locations[i].fileOffset != expectedOffset)
                             {
                                 equal = false;
                             }
@@ -418,11 +418,11 @@ namespace Daybreak.SELDEREXLibraryService.Packages
             ulong i = 0;
             foreach (KeyValuePair<ulong, Dictionary<string, ulong>> it in strongSizeMap)
             {
-                foreach (KeyValuePair<string, ulong> it2 in it.Value)
+                foreach (KeyValuePair<string, ulong> strongHashSize in it.Value)
                 {
                     ret[i].weakHash = it.Key;
-                    ret[i].strongHash = it2.Key;
-                    ret[i].size = it2.Value;
+                    ret[i].strongHash = strongHashSize.Key;
+                    ret[i].size = strongHashSize.Value;
                     i++;
                 }
             }
@@ -499,9 +499,9 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                 string fileName = it.Key;
                 ChunkedFile fileInfo = it.Value;
                 ulong offset = 0;
-                foreach (ChunkedSegment it2 in fileInfo.Segments)
+                foreach (ChunkedSegment segment in fileInfo.Segments)
                 {
-                    if (it2.StrongHash == strongHash)
+                    if (segment.StrongHash == strongHash)
                     {
                         yield return new System.Tuple<string, ulong>(fileName, offset);
                     }
@@ -678,16 +678,16 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                 while (segments.Count > 0)
                 {
                     string segment = this._segmentQueue.Take(cancelToken);
-                    string base2 = Path.GetFileName(segment).ToLower();
-                    ChunkedSegment myChunkInfo = this.FindByStrongHash(base2);
+                    string strongHash = Path.GetFileName(segment).ToLower();
+                    ChunkedSegment myChunkInfo = this.FindByStrongHash(strongHash);
                     if (myChunkInfo == null)
                     {
-                        Log(Severity.Error, "We received segment '" + base2 + "' which we know nothing about");
+                        Log(Severity.Error, "We received segment '" + strongHash + "' which we know nothing about");
                     }
                     else
                     {
-                        Chunk chunk = new Chunk(segment, myChunkInfo.UncompressedSize, base2);
-                        segments.Remove(base2);
+                        Chunk chunk = new Chunk(segment, myChunkInfo.UncompressedSize, strongHash);
+                        segments.Remove(strongHash);
 
                         try
                         {
@@ -696,7 +696,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                         catch (Exception e)
                         {
                             Log(Severity.Error, $"Error deflating '{segment}'.{Environment.NewLine}{e}");
-                            if (!this.AttemptSegmentRetry(base2))
+                            if (!this.AttemptSegmentRetry(strongHash))
                             {
                                 return Error.ErrorDeflatingSegment;
                             }
@@ -723,7 +723,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                         catch (Exception e)
                         {
                             Log(Severity.Error, $"Error validating: '{segment}'.{Environment.NewLine}{e}");
-                            if (!this.AttemptSegmentRetry(base2))
+                            if (!this.AttemptSegmentRetry(strongHash))
                             {
                                 return Error.ErrorDeflatingSegment;
                             }
@@ -731,14 +731,14 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                             continue;
                         }
 
-                        foreach (System.Tuple<string, ulong> it3 in this.GetSegmentLocations(base2))
+                        foreach (System.Tuple<string, ulong> location in this.GetSegmentLocations(strongHash))
                         {
-                            string file2 = it3.Item1;
-                            ulong offset = it3.Item2;
-                            string dest = Path.Combine(destDir, file2);
-                            Log(Severity.Spam, $"Writing segment '{base2}' to {dest} offset {offset}");
-                            numChunksByFile[file2]--;
-                            streamsByFile.TryGetValue(file2, out var stream);
+                            string fileName = location.Item1;
+                            ulong offset = location.Item2;
+                            string dest = Path.Combine(destDir, fileName);
+                            Log(Severity.Spam, $"Writing segment '{strongHash}' to {dest} offset {offset}");
+                            numChunksByFile[fileName]--;
+                            streamsByFile.TryGetValue(fileName, out var stream);
                             if (stream == null)
                             {
                                 SafeFileHandle sourceHandle;
@@ -752,10 +752,10 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                                     return Error.ErrorWrtingSegment;
                                 }
                                 stream = new FileStream(sourceHandle, FileAccess.Write);
-                                streamsByFile.Add(file2, stream);
+                                streamsByFile.Add(fileName, stream);
                             }
 
-                            if (!streamsByFile.TryGetValue(file2, out var targetStream))
+                            if (!streamsByFile.TryGetValue(fileName, out var targetStream))
                             {
                                 Log(Severity.Error, "Missing file stream for file '" + dest + "'.");
                                 return Error.ErrorWrtingSegment;
@@ -763,10 +763,10 @@ namespace Daybreak.SELDEREXLibraryService.Packages
 
                             targetStream.Seek((long)offset, SeekOrigin.Begin);
                             targetStream.Write(chunk.DecompressedChunk, 0, (int)myChunkInfo.UncompressedSize);
-                            if (numChunksByFile[file2] == 0)
+                            if (numChunksByFile[fileName] == 0)
                             {
                                 targetStream.Dispose();
-                                streamsByFile.Remove(file2);
+                                streamsByFile.Remove(fileName);
                             }
                         }
 
@@ -776,7 +776,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                             progressCallback(bytesWritten, TotalFileSize);
                         }
 
-                        MarkChunkDone(base2);
+                        MarkChunkDone(strongHash);
                     }
                 }
             }
