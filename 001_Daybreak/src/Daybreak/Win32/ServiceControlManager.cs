@@ -100,8 +100,8 @@ namespace Daybreak.Win32
                 return false;
             }
 
-            Boolean getError = true;
-            if (getError && localisedDescription != null)
+            Boolean success = true;
+            if (success && localisedDescription != null)
             {
                 IntPtr serviceDescription = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SERVICE_DESCRIPTION)));
                 Marshal.StructureToPtr(new SERVICE_DESCRIPTION
@@ -109,9 +109,9 @@ namespace Daybreak.Win32
                     lpDescription = localisedDescription,
                 }, serviceDescription, false);
 
-                getError = ServiceControlManager.ChangeServiceConfig2W(serviceHandle, ServiceControlManager.SERVICE_CONFIG_DESCRIPTION, serviceDescription);
+                success = ServiceControlManager.ChangeServiceConfig2W(serviceHandle, ServiceControlManager.SERVICE_CONFIG_DESCRIPTION, serviceDescription);
                 
-                if (!getError)
+                if (!success)
                 {
                     Lumberjack.Log(Lumberjack.Severity.Error, $"Failed to set service description.  [{Marshal.GetLastWin32Error()}]");
                 }
@@ -120,7 +120,7 @@ namespace Daybreak.Win32
                 Marshal.FreeHGlobal(serviceDescription);
             }
 
-            if (getError && needsUnrestrictedSidType)
+            if (success && needsUnrestrictedSidType)
             {
                 IntPtr sidInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SERVICE_SID_INFO)));
                 Marshal.StructureToPtr(new SERVICE_SID_INFO
@@ -128,8 +128,8 @@ namespace Daybreak.Win32
                     dwServiceSidType = ServiceControlManager.SERVICE_SID_TYPE_UNRESTRICTED,
                 }, sidInfo, false);
 
-                getError = ServiceControlManager.ChangeServiceConfig2W(serviceHandle, ServiceControlManager.SERVICE_CONFIG_SERVICE_SID_INFO, sidInfo);
-                if (!getError)
+                success = ServiceControlManager.ChangeServiceConfig2W(serviceHandle, ServiceControlManager.SERVICE_CONFIG_SERVICE_SID_INFO, sidInfo);
+                if (!success)
                 {
                     Lumberjack.Log(Lumberjack.Severity.Error, $"Failed to set service SID type.  [{Marshal.GetLastWin32Error()}]");
                 }
@@ -139,7 +139,7 @@ namespace Daybreak.Win32
 
             ServiceControlManager.CloseServiceHandle(serviceHandle);
             ServiceControlManager.CloseServiceHandle(databaseHandle);
-            return getError;
+            return success;
         }
 
         public static Boolean DeleteService(String serviceName)
