@@ -277,7 +277,7 @@ namespace GarvaVo
             return bResult;
         }
         
-        public static DirectoryInfo GetLastestAccessedSubDirectoryInAPath(string path)
+        public static DirectoryInfo GetLatestAccessedSubDirectoryInAPath(string path)
         {
             if (!Directory.Exists(path))
             {

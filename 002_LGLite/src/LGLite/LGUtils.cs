@@ -164,7 +164,7 @@ namespace LGLite
 
         public static List<FileInfo> GetOculusInstallLogs()
         {
-            DirectoryInfo dirInfo = SharedUtilities.GetLastestAccessedSubDirectoryInAPath(Path.Combine(SharedUtilities.GetOculusAppDataDir(), "Runtime"));
+            DirectoryInfo dirInfo = SharedUtilities.GetLatestAccessedSubDirectoryInAPath(Path.Combine(SharedUtilities.GetOculusAppDataDir(), "Runtime"));
             List<FileInfo> files = new List<FileInfo>();
             if (dirInfo != null)
             {

@@ -60,11 +60,11 @@ public class WarmStorageUploader {
         Task<HttpResponseMessage> postResult = httpClient.PostAsync(requestUrl, chunkBuffer);
         // Blocks until each POST and its body complete, so chunks go up strictly in order.
         postResult.Wait();
-        HttpResponseMessage responseMesage = postResult.Result;
-        Task<string> readAsStringResult = responseMesage.Content.ReadAsStringAsync();
+        HttpResponseMessage responseMessage = postResult.Result;
+        Task<string> readAsStringResult = responseMessage.Content.ReadAsStringAsync();
         readAsStringResult.Wait();
 
-        Lumberjack.Log(Lumberjack.Severity.Info, $"Upload response: {responseMesage.StatusCode}, {readAsStringResult.Result}");
+        Lumberjack.Log(Lumberjack.Severity.Info, $"Upload response: {responseMessage.StatusCode}, {readAsStringResult.Result}");
 
         // The CRC accumulates across all chunks, so its result at the last chunk covers the whole
         // file.

@@ -30,7 +30,7 @@ namespace TaltaNor
 
     class ZipArchive
     {
-        private List<string> lstDestionationFiles;
+        private List<string> lstDestinationFiles;
         private List<ZipItemInfo> zipItems;
 
         // Temporary File Name To Add to the List of Files To Archive
@@ -66,7 +66,7 @@ namespace TaltaNor
                 string ZippedDestinationFile = strDestPath + @"/" + Path.GetFileName(strSrcPath);
 
                 // Bail Out Since File Has Already Been Added to the Queue
-                if (lstDestionationFiles.Contains(ZippedDestinationFile))
+                if (lstDestinationFiles.Contains(ZippedDestinationFile))
                 {
                     Console.WriteLine("ERR - Unable to add (Src: {0}) as (Dest: {1})", strSrcPath, ZippedDestinationFile);
                     return false;
@@ -74,7 +74,7 @@ namespace TaltaNor
 
                 // Add In File
                 zipItems.Add(new ZipItemInfo(strSrcPath, strDestPath));
-                lstDestionationFiles.Add(ZippedDestinationFile);
+                lstDestinationFiles.Add(ZippedDestinationFile);
             }
             catch (Exception)
             {
@@ -89,7 +89,7 @@ namespace TaltaNor
         {
             // Reset Files
             zipItems = new List<ZipItemInfo>();
-            lstDestionationFiles = new List<string>();
+            lstDestinationFiles = new List<string>();
         }
 
         protected void AddTaltaNorVersionFile()
