@@ -306,7 +306,7 @@ namespace GarvaVo
         // Returns List of String Information About Registry Key Values
         public static List<string> GetAllOculusRegistryKeys(Microsoft.Win32.RegistryHive registryHive, Microsoft.Win32.RegistryView registryView, string strPath, bool bSoftwareParentLevel = false)
         {
-            List<string> bResults = new List<string>();
+            List<string> oResults = new List<string>();
 
             string strRegistryHive = registryHive.ToString();
             string strRegistryView = registryView.ToString();
@@ -324,8 +324,8 @@ namespace GarvaVo
                     // No Sub-Keys - This is the Software Group If Flag is Set to True
                     if (bSoftwareParentLevel == false)
                     {
-                        string[] subString = HKX.GetValueNames();
-                        foreach (string name in subString)
+                        string[] valueNames = HKX.GetValueNames();
+                        foreach (string name in valueNames)
                         {
                             string value = HKX.GetValue(name).ToString();
                             string valueKind = HKX.GetValueKind(name).ToString();
@@ -344,17 +344,17 @@ namespace GarvaVo
                             stringBuilderBuffer.Append(", ");
                             stringBuilderBuffer.Append(value);
 
-                            bResults.Add(stringBuilderBuffer.ToString());
+                            oResults.Add(stringBuilderBuffer.ToString());
                         }
                     }
 
                     // --- If SubKeyName == Oculus - Go Deeper and Look At Other Properties ---
-                    string[] formattedNames = HKX.GetSubKeyNames();
-                    foreach (string name in formattedNames)
+                    string[] subKeyNames = HKX.GetSubKeyNames();
+                    foreach (string name in subKeyNames)
                     {
                         if (bSoftwareParentLevel == false || name.ToLower().Contains("oculus"))
                         {
-                            bResults.AddRange(GetAllOculusRegistryKeys(registryHive, registryView, (strPath + @"\" + name), false));
+                            oResults.AddRange(GetAllOculusRegistryKeys(registryHive, registryView, (strPath + @"\" + name), false));
                         }
                     }
                 }
@@ -364,7 +364,7 @@ namespace GarvaVo
                 // Do Nothing
             }
 
-            return bResults;
+            return oResults;
         }
     }
 }

@@ -38,12 +38,12 @@ namespace LGLite
 
                 var formData = new MultipartFormDataContent();
 
-                var stream_content = new StreamContent(stream);
-                stream_content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data");
-                stream_content.Headers.ContentDisposition.Name = "\"file\"";
-                stream_content.Headers.ContentDisposition.FileName = "\"" + Path.GetFileName(filePath) + "\"";
-                stream_content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
-                formData.Add(stream_content);
+                var streamContent = new StreamContent(stream);
+                streamContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data");
+                streamContent.Headers.ContentDisposition.Name = "\"file\"";
+                streamContent.Headers.ContentDisposition.FileName = "\"" + Path.GetFileName(filePath) + "\"";
+                streamContent.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+                formData.Add(streamContent);
 
                 formData.Add(new StringContent(description), "description");
                 formData.Add(new StringContent(category), "category_id");

@@ -76,7 +76,7 @@ namespace LGLite
         private readonly StackPanel _contentView;
         private readonly SleekTextButton _goButton;
         private readonly DawnComboBox _timeSelector;
-        private readonly TextBlock _progressTextBox;
+        private readonly TextBlock _progressTextBlock;
         private readonly CheckBox _isFullCheckBox;
         private readonly CheckBox _submitLogsCheckBox;
         private readonly CheckBox _collectUnityUnrealLogsCheckbox;
@@ -282,12 +282,12 @@ namespace LGLite
             };
             _contentView.Children.Add(_progressBar);
 
-            _progressTextBox = new TextBlock
+            _progressTextBlock = new TextBlock
             {
                 Style = Assets.ProgressStatusTextStyle(),
                 Visibility = Visibility.Hidden
             };
-            _contentView.Children.Add(_progressTextBox);
+            _contentView.Children.Add(_progressTextBlock);
 
             // Selection lets the user copy the zip path or error text; the fixed height with an
             // automatic scrollbar holds long exception text.
@@ -356,11 +356,11 @@ namespace LGLite
         public void SetProgress(int done, int total)
         {
             _progressBar.Visibility = Visibility.Visible;
-            _progressTextBox.Visibility = Visibility.Visible;
+            _progressTextBlock.Visibility = Visibility.Visible;
             // The bar gets a 0 to 1 fraction, while the percent uses integer arithmetic, e.g. 5 of
             // 12 gives 500 / 12 = 41%; total must be non-zero.
             _progressBar.ProgressValue = done / (double) total;
-            _progressTextBox.Text = $"Collecting…{100 * done / total}%";
+            _progressTextBlock.Text = $"Collecting…{100 * done / total}%";
         }
 
         public void HideProgress()
@@ -368,7 +368,7 @@ namespace LGLite
             // Removes the elements rather than hiding them, so the status text moves up into the
             // freed space.
             _contentView.Children.Remove(_progressBar);
-            _contentView.Children.Remove(_progressTextBox);
+            _contentView.Children.Remove(_progressTextBlock);
         }
 
         /// <summary>
