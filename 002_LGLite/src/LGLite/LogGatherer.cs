@@ -136,8 +136,7 @@ namespace LGLite
             // Every collector is started before any wait, so they can run concurrently.
             foreach (var collectorToRun in collectorsToRun)
             {
-                var t = collectorToRun.Run(flags_);
-                remainingResults.Add(t);
+                remainingResults.Add(collectorToRun.Run(flags_));
             }
             // Each pass waits for any one remaining task and moves it to results, so results end
             // up in completion order, which also sets the order of summary errors and archive

@@ -96,7 +96,7 @@ namespace TaltaNor
         {
             // Create File That List Date of Creation and Version of Log Gatherer
             string result = "Date Created = " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-            string taltaNorVersion = "Log Gatherer Version = 1.7.0";
+            string taltaNorVersion = "Log Gatherer Version = " + LGLite.Constants.Version.LGLiteVersionString;
 
             string logFile = Path.Combine(Path.GetTempPath(), tempNameForTaltaNorVersionLog);
 

@@ -48,7 +48,7 @@ namespace LGLite.Collectors
                             // The JSON is read as XML, so //is_deadlock_minidump finds the key at
                             // any nesting depth, and ToLower accepts both true and "True".
                             System.Xml.Linq.XElement jsonIsDeadlockDump = root.XPathSelectElement("//is_deadlock_minidump");
-                            bool isDeadlockDump = jsonIsDeadlockDump != null && jsonIsDeadlockDump.Value.ToString().ToLower() == "true";
+                            bool isDeadlockDump = jsonIsDeadlockDump != null && jsonIsDeadlockDump.Value.ToLower() == "true";
 
                             if (isDeadlockDump)
                             {

@@ -22,9 +22,6 @@ namespace LGLite.Collectors
 
             // Get SELDEREX files
             String appDataDir = SharedUtilities.GetOculusAppDataDir();
-            // This is the same directory as appDataDir, so the config files and the SELDEREX logs come
-            // from one folder.
-            String hardwareLogsDir = appDataDir;     
             String destinationDir = "Diagnostics/OculusHardwareLogs";
 
             // These four paths, and the trace path below, are recorded whether or not the files
@@ -36,21 +33,21 @@ namespace LGLite.Collectors
             
             // Passes the file pattern, the retention cutoff and a count of 3, the same arguments
             // used for the .spud files.
-            foreach (FileInfo f in LGUtils.GetFilesNewerThanOrTheLastNLogs(hardwareLogsDir, "SELDEREX_*.json", startTime, 3))
+            foreach (FileInfo f in LGUtils.GetFilesNewerThanOrTheLastNLogs(appDataDir, "SELDEREX_*.json", startTime, 3))
             {
-                result.AddFile(f.FullName, "Diagnostics/OculusHardwareLogs");
+                result.AddFile(f.FullName, destinationDir);
             }
 
             // Get SPUD files
             String spudLogsDir = SharedUtilities.GetSPUDDir();
             foreach (FileInfo f in LGUtils.GetFilesNewerThanOrTheLastNLogs(spudLogsDir, "*.spud", startTime, 3))
             {
-                result.AddFile(f.FullName, "Diagnostics/OculusHardwareLogs");
+                result.AddFile(f.FullName, destinationDir);
             }
 
             // This is a special case: the USB driver trace log from the system log files.
             String ocusbvidLog = Path.Combine(SharedUtilities.GetNativeSystemDirectory(), "LogFiles/WMI/ocusbvid.etl");
-            result.AddFile(ocusbvidLog, "Diagnostics/OculusHardwareLogs");
+            result.AddFile(ocusbvidLog, destinationDir);
 
             return result;
         }
